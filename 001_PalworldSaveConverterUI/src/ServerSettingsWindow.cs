@@ -202,7 +202,7 @@ public sealed class ServerSettingsWindow : Window
                 _bindings.Add(new SettingControlBinding(setting, checkBox));
                 return checkBox;
             }
-            case ServerSettingKind.Enum:
+            case ServerSettingKind.Choice:
             {
                 var combo = new ComboBox
                 {
@@ -222,8 +222,8 @@ public sealed class ServerSettingsWindow : Window
                 {
                     Text = setting.Value,
                     TextWrapping = TextWrapping.Wrap,
-                    AcceptsReturn = setting.Definition.Kind == ServerSettingKind.List,
-                    MinHeight = setting.Definition.Kind == ServerSettingKind.List ? 58 : 32,
+                    AcceptsReturn = setting.Definition.Kind == ServerSettingKind.Raw,
+                    MinHeight = setting.Definition.Kind == ServerSettingKind.Raw ? 58 : 32,
                     Background = Brush.Parse("#FFFCF6")
                 };
                 textBox.TextChanged += (_, _) => setting.Value = textBox.Text ?? string.Empty;

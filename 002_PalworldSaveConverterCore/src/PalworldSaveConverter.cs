@@ -364,11 +364,11 @@ public sealed class PalworldSaveConverter
 
         var oldAscii = Encoding.ASCII.GetBytes(GuidCodec.ToDashed(oldPlayerId));
         var newAscii = Encoding.ASCII.GetBytes(GuidCodec.ToDashed(newPlayerId));
-        // The text pass is one-directional: existing new-ID strings are first turned back into the
-        // old ID, so after the next line they end up as the new ID again and old ones become new.
-        // Net effect is that every dashed occurrence of either ID ends as the new ID.
-        payload = BytePattern.Replace(payload, newAscii, oldAscii, out var toTemporaryTextCount);
+        // The dashed text forms trade places the same way, through the marker, which the binary
+        // pass has left absent from the payload.
+        payload = BytePattern.Replace(payload, newAscii, marker, out var toTemporaryTextCount);
         payload = BytePattern.Replace(payload, oldAscii, newAscii, out var toNewTextCount);
+        payload = BytePattern.Replace(payload, marker, oldAscii, out _);
 
         // A required file (Level.sav) is always rewritten even with zero matches; optional files
         // are left untouched when nothing matched.
