@@ -55,6 +55,20 @@ public sealed class SettingsWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void SaveSettings_WithoutLiveFile_SeedsItFromTheDefaults()
+    {
+        File.Delete(LivePath);
+        var settings = new ServerSettingsWindow(_world.WorldPath);
+
+        Click(settings, "Save Settings");
+
+        var lines = File.ReadAllLines(LivePath);
+        Assert.Equal(["; default server settings", "[/Script/Pal.PalGameWorldSettings]"], lines[..2]);
+        Assert.Contains("ServerName=\"Default Palworld Server\",bEnableFastTravel=True,DeathPenalty=All,", lines[2]);
+        Assert.Equal(3, lines.Length);
+    }
+
+    [AvaloniaFact]
     public void LoadDefaults_RerendersEditorsWithoutWriting()
     {
         var settings = new ServerSettingsWindow(_world.WorldPath);

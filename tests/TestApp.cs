@@ -8,7 +8,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 using PalworldSaveConverter.UI;
 
-[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(PalworldSaveConverter.Tests.TestApp))]
+[assembly: AvaloniaTestApplication(typeof(PalworldSaveConverter.Tests.TestApp))]
 
 namespace PalworldSaveConverter.Tests;
 
