@@ -18,7 +18,7 @@ public sealed class SettingsWindowTests : IDisposable
 
     public SettingsWindowTests()
     {
-        _world.WriteSettings(Defaults, "[/Script/Pal.PalGameWorldSettings]\nOptionSettings=(ServerName=\"Live \\\"Server\\\"\",bEnableFastTravel=False,DeathPenalty=Item,ExtraKey=\"x\")\n[Other]\nKeep=1\n");
+        _world.WriteSettings(Defaults, "[/Script/Pal.PalGameWorldSettings]\nOptionSettings=(ServerName=\"Live \\\"Server\\\"\",AdminPassword=\"pass\\\\\",bEnableFastTravel=False,DeathPenalty=Item,ExtraKey=\"x\")\n[Other]\nKeep=1\n");
     }
 
     private string LivePath => Path.Combine(_world.ConfigPath, "PalWorldSettings.ini");
@@ -28,6 +28,7 @@ public sealed class SettingsWindowTests : IDisposable
     {
         Assert.Equal(["Features", "Game balance", "Performance", "Server management"], settings.GetLogicalDescendants().OfType<TabItem>().Select(tab => tab.Header));
         Assert.Equal("Live \"Server\"", Editor<TextBox>(settings, "ServerName").Text);
+        Assert.Equal("pass\\", Editor<TextBox>(settings, "AdminPassword").Text);
         Assert.False(Editor<CheckBox>(settings, "bEnableFastTravel").IsChecked);
         Assert.Equal("Item", Editor<ComboBox>(settings, "DeathPenalty").SelectedItem);
         Assert.True(Editor<TextBox>(settings, "CrossplayPlatforms").AcceptsReturn);
@@ -48,7 +49,7 @@ public sealed class SettingsWindowTests : IDisposable
         var lines = File.ReadAllLines(LivePath);
         Assert.Equal(["[/Script/Pal.PalGameWorldSettings]", "[Other]", "Keep=1"], lines.Where((_, index) => index != 1));
         var options = lines[1];
-        foreach (var pair in new[] { "OptionSettings=(Difficulty=None,", "ServerName=\"My, \\\"Server\\\"\"", ",bEnableFastTravel=True,", ",DeathPenalty=Item,", ",LogFormatType=Json,", ",RandomizerType=None,", "CrossplayPlatforms=(Steam,Xbox,PS5,Mac)", ",ExtraKey=\"x\"," })
+        foreach (var pair in new[] { "OptionSettings=(Difficulty=None,", "ServerName=\"My, \\\"Server\\\"\"", "AdminPassword=\"pass\\\\\"", ",bEnableFastTravel=True,", ",DeathPenalty=Item,", ",LogFormatType=Json,", ",RandomizerType=None,", "CrossplayPlatforms=(Steam,Xbox,PS5,Mac)", ",ExtraKey=\"x\"," })
             Assert.Contains(pair, options);
         var status = settings.GetLogicalDescendants().OfType<TextBlock>().Single(block => block.Text?.StartsWith("Saved. Backup created: ") == true).Text!;
         Assert.Equal(before, File.ReadAllText(status["Saved. Backup created: ".Length..]));

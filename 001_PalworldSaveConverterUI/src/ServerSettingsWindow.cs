@@ -304,7 +304,8 @@ public sealed class ServerSettingsWindow : Window
 
         /// <summary>
         /// Copies each editor's current state back into its setting, for every editor kind that has
-        /// a live change handler. A control of any other type leaves the value untouched.
+        /// a live change handler. A control of any other type, or a drop-down with nothing selected
+        /// (a value that is not one of its choices), leaves the value untouched.
         /// </summary>
         public void ApplyToSetting()
         {
@@ -313,7 +314,7 @@ public sealed class ServerSettingsWindow : Window
             Setting.Value = control switch
             {
                 CheckBox checkBox => checkBox.IsChecked == true ? "True" : "False",
-                ComboBox comboBox => comboBox.SelectedItem?.ToString() ?? string.Empty,
+                ComboBox comboBox => comboBox.SelectedItem?.ToString() ?? Setting.Value,
                 TextBox textBox => textBox.Text ?? string.Empty,
                 _ => Setting.Value
             };

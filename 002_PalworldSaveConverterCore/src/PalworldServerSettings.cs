@@ -272,23 +272,26 @@ public static class PalworldServerSettings
 
     /// <summary>
     /// Splits on commas only at parenthesis depth zero and outside double quotes, so values like
-    /// (Steam,Xbox) or "a,b" stay one token. A quote preceded by a backslash does not toggle string
-    /// state. For an empty input it yields one empty token, which ParseOptionSettings drops because
-    /// it has no '='.
+    /// (Steam,Xbox) or "a,b" stay one token. A quote escaped by a backslash, one that is not itself
+    /// escaped, does not toggle string state. For an empty input it yields one empty token, which
+    /// ParseOptionSettings drops because it has no '='.
     /// </summary>
     private static IEnumerable<string> SplitTopLevel(string value)
     {
         var start = 0;
         var depth = 0;
         var inString = false;
+        var escaped = false;
         for (var i = 0; i < value.Length; i++)
         {
             var character = value[i];
-            if (character == '"' && (i == 0 || value[i - 1] != '\\'))
+            if (character == '"' && !escaped)
             {
                 inString = !inString;
                 continue;
             }
+
+            escaped = character == '\\' && !escaped;
 
             if (!inString && character == '(') depth++;
             if (!inString && character == ')') depth--;
