@@ -49,8 +49,7 @@ internal static class OodleNative
             // The range is checked before the result is narrowed to int and used to slice the
             // buffer.
             if (written <= 0 || written > destination.Length) throw new InvalidDataException($"Oodle compression failed with result {written}.");
-            var trimmed = destination.AsSpan(0, checked((int)written));
-            return trimmed.ToArray();
+            return destination.AsSpan(0, checked((int)written)).ToArray();
         }
         finally { rawHandle.Free(); compHandle.Free(); }
     }

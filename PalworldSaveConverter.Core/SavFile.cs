@@ -32,11 +32,9 @@ public sealed class SavFile
         var compressed = BitConverter.ToInt32(raw.AsSpan(4, 4));
         if (raw.AsSpan(8, 4).SequenceEqual(OodleMagic))
         {
-            var outerUncompressed = BitConverter.ToInt32(raw.AsSpan(0, 4));
-            var payloadLength = BitConverter.ToInt32(raw.AsSpan(4, 4));
             // For PlM1 the stated compressed length must equal everything after the header.
-            if (payloadLength != raw.Length - 12) throw new InvalidDataException($"{path} has an unexpected PlM1 compressed length.");
-            return new SavFile(OodleNative.Decompress(raw.AsSpan(12), outerUncompressed), SavWrapper.PlM1, 0);
+            if (compressed != raw.Length - 12) throw new InvalidDataException($"{path} has an unexpected PlM1 compressed length.");
+            return new SavFile(OodleNative.Decompress(raw.AsSpan(12), uncompressed), SavWrapper.PlM1, 0);
         }
         // Only three bytes are compared because the fourth byte of a PlZ header holds the
         // compression type.
