@@ -124,16 +124,16 @@ public static class GvasGuidPatcher
         private void ReadGroup()
         {
             var groupType = string.Empty;
-            var rawData = -1;
+            var rawDataStart = -1;
             ReadPropertyList((name, type, detail) =>
             {
                 if (name == "GroupType" && type == "EnumProperty") groupType = ReadString();
-                if (name == "RawData" && type == "ArrayProperty" && detail == "ByteProperty") rawData = _position;
+                if (name == "RawData" && type == "ArrayProperty" && detail == "ByteProperty") rawDataStart = _position;
             });
-            if (groupType != "EPalGroupType::Guild" || rawData < 0) return;
+            if (groupType != "EPalGroupType::Guild" || rawDataStart < 0) return;
 
             var end = _position;
-            _position = rawData;
+            _position = rawDataStart;
             var rawEnd = checked(_position + 4 + ReadInt32());
             Take(16);
             ReadString();

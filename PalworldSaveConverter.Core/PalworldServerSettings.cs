@@ -58,10 +58,10 @@ public static class PalworldServerSettings
         Directory.CreateDirectory(Path.GetDirectoryName(configPath)!);
         // The live file is the template whose other lines and sections are preserved; when it is
         // absent or zero-length the default file text seeds it instead.
-        var baseName = GetLiveConfigTextOrDefault(worldPath, configPath);
+        var baseText = GetLiveConfigTextOrDefault(worldPath, configPath);
         var values = LoadDefaultValues(worldPath);
 
-        foreach (var pair in ParseOptionSettings(baseName))
+        foreach (var pair in ParseOptionSettings(baseText))
         {
             // Live values override defaults unless they are empty or "" placeholders, but a key
             // only the live file has is kept even when empty, so unknown settings survive the
@@ -89,7 +89,7 @@ public static class PalworldServerSettings
 
         // The backup is taken before this write, so a failed write leaves the previous file
         // recoverable.
-        File.WriteAllText(configPath, ReplaceOptionSettings(baseName, values));
+        File.WriteAllText(configPath, ReplaceOptionSettings(baseText, values));
         return backupPath;
     }
 
@@ -151,7 +151,7 @@ public static class PalworldServerSettings
     private static string GetDefaultSettingsPath(string worldPath)
     {
         return Path.Combine(
-            ResolveServerPaths(worldPath).PalWorldSettings.FullName,
+            ResolveServerPaths(worldPath).PalServer.FullName,
             "DefaultPalWorldSettings.ini");
     }
 
@@ -159,22 +159,22 @@ public static class PalworldServerSettings
     /// The world folder must sit at Pal\Saved\SaveGames\0\&lt;WorldId&gt;, compared
     /// case-insensitively; the folder above Pal is where DefaultPalWorldSettings.ini is looked up.
     /// </summary>
-    private static (DirectoryInfo PalWorldSettings, DirectoryInfo Pal, DirectoryInfo Saved) ResolveServerPaths(
+    private static (DirectoryInfo PalServer, DirectoryInfo Pal, DirectoryInfo Saved) ResolveServerPaths(
         string worldPath)
     {
         // Trimming before GetFullPath keeps stray spaces from a pasted path out of the folder
         // names checked below.
         worldPath = Path.GetFullPath(worldPath.Trim());
         var world = new DirectoryInfo(worldPath);
-        var serverFolder = world.Parent;
-        var saveGames = serverFolder?.Parent;
+        var saveSlot = world.Parent;
+        var saveGames = saveSlot?.Parent;
         var saved = saveGames?.Parent;
         var pal = saved?.Parent;
-        var palWorldSettings = pal?.Parent;
+        var palServer = pal?.Parent;
 
-        if (serverFolder is null || saveGames is null || saved is null ||
-            pal is null || palWorldSettings is null ||
-            !serverFolder.Name.Equals("0", StringComparison.OrdinalIgnoreCase) ||
+        if (saveSlot is null || saveGames is null || saved is null ||
+            pal is null || palServer is null ||
+            !saveSlot.Name.Equals("0", StringComparison.OrdinalIgnoreCase) ||
             !saveGames.Name.Equals("SaveGames", StringComparison.OrdinalIgnoreCase) ||
             !saved.Name.Equals("Saved", StringComparison.OrdinalIgnoreCase) ||
             !pal.Name.Equals("Pal", StringComparison.OrdinalIgnoreCase))
@@ -183,7 +183,7 @@ public static class PalworldServerSettings
                 "Select a world folder under Pal\\Saved\\SaveGames\\0\\<WorldId> so the app can find the matching server settings file.");
         }
 
-        return (palWorldSettings, pal, saved);
+        return (palServer, pal, saved);
     }
 
     /// <summary>
@@ -321,7 +321,7 @@ public static class PalworldServerSettings
                 ? "True"
                 : "False",
             ServerSettingKind.Text => Quote(value),
-            ServerSettingKind.Choice => QuoteIfCurrentValueWasQuoted(value, setting),
+            ServerSettingKind.Choice => QuoteUnlessBareChoice(value, setting),
             _ => string.IsNullOrWhiteSpace(value) ? string.Empty : value
         };
     }
@@ -361,7 +361,7 @@ public static class PalworldServerSettings
     /// <summary>
     /// These three choice keys are written bare; every other choice is quoted.
     /// </summary>
-    private static string QuoteIfCurrentValueWasQuoted(
+    private static string QuoteUnlessBareChoice(
         string value,
         ServerSettingValue setting)
     {
